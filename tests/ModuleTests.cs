@@ -1,11 +1,15 @@
 using System;
+using System.Security.Cryptography;
 using System.Text;
+using System.Xml;
 using ATL;
 using HeadingForTomorrow;
 using Xunit;
 
 public unsafe class ModuleTests
 {
+	static readonly string[] Keys = Array.ConvertAll(new int[3], i => new RSACryptoServiceProvider(1024).ToXmlString(false));
+
 	[Fact]
 	public void Base64DecodeFillsBufferAndReportsNeededLength()
 	{
@@ -50,6 +54,76 @@ public unsafe class ModuleTests
 			Assert.Equal(0, Module.GetElement(&manager, xml, start, end, &position, &size));
 			Assert.Equal("text", new string(position, 0, (int)size));
 			Assert.Equal(1, Module.GetElement(&manager, xml, none, end, &position, &size));
+		}
+	}
+
+	[Fact]
+	public void ValidChainPasses()
+	{
+		XmlDocument chain = Chain();
+		Sign(chain);
+		Assert.Equal(new[] { true, true }, Program.Validate(chain.DocumentElement.ChildNodes));
+	}
+
+	[Theory]
+	[InlineData("c:Data changed after signing")]
+	[InlineData("exponent not 65537")]
+	[InlineData("modulus under 128 bytes")]
+	[InlineData("repeated child in c:Data")]
+	[InlineData("index 0 without c:EncryptKey")]
+	[InlineData("c:Version not 2.0")]
+	[InlineData("one Transform")]
+	[InlineData("public key not the previous KeyInfo key")]
+	[InlineData("lower c:SecurityLevel")]
+	public void BrokenRuleFailsChain(string rule)
+	{
+		XmlDocument chain = Chain();
+		Sign(chain);
+		XmlNode first = chain.DocumentElement.FirstChild, second = chain.DocumentElement.LastChild;
+		XmlNode firstKey = first["c:Data"]["c:PublicKey"]["KeyValue"]["RSAKeyValue"];
+		XmlNode transforms = first["Signature"]["SignedInfo"]["Reference"]["Transforms"];
+		switch (rule)
+		{
+			case "c:Data changed after signing": first["c:Data"]["c:SecurityLevel"].InnerText = "0"; break;
+			case "exponent not 65537": firstKey["Exponent"].InnerText = "Aw=="; break;
+			case "modulus under 128 bytes": firstKey["Modulus"].InnerText = Convert.ToBase64String(new byte[127]); break;
+			case "repeated child in c:Data": first["c:Data"].AppendChild(first["c:Data"]["c:Features"].CloneNode(true)); break;
+			case "index 0 without c:EncryptKey": first["c:Data"]["c:KeyUsage"].RemoveAll(); break;
+			case "c:Version not 2.0": first.Attributes["c:Version"].Value = "1.0"; break;
+			case "one Transform": transforms.RemoveChild(transforms.FirstChild); break;
+			case "public key not the previous KeyInfo key": second["c:Data"]["c:PublicKey"].InnerXml = first["c:Data"]["c:PublicKey"].InnerXml; break;
+			case "lower c:SecurityLevel": second["c:Data"]["c:SecurityLevel"].InnerText = "0"; break;
+		}
+		if (rule != "c:Data changed after signing")
+		{
+			Sign(chain);
+		}
+		Assert.Contains(false, Program.Validate(chain.DocumentElement.ChildNodes));
+	}
+
+	static XmlDocument Chain()
+	{
+		XmlDocument chain = new XmlDocument();
+		chain.LoadXml("<c:Chain xmlns:c='urn:certificate-chain'>"
+			+ Certificate(Keys[0], Keys[1], "<c:Features/><c:KeyUsage><c:EncryptKey/></c:KeyUsage><c:SecurityLevel>1</c:SecurityLevel>")
+			+ Certificate(Keys[1], Keys[2], "<c:KeyUsage><c:SignCertificate/></c:KeyUsage><c:SecurityLevel>1</c:SecurityLevel>")
+			+ "</c:Chain>");
+		return chain;
+	}
+
+	static string Certificate(string publicKey, string signerKey, string data)
+	{
+		return "<c:Certificate c:Version='2.0'><c:Data><c:PublicKey><KeyValue>" + publicKey + "</KeyValue></c:PublicKey>" + data
+			+ "</c:Data><Signature><SignedInfo><CanonicalizationMethod/><SignatureMethod/><Reference><Transforms><Transform/><Transform/></Transforms>"
+			+ "<DigestValue/></Reference></SignedInfo><KeyInfo><KeyValue>" + signerKey + "</KeyValue></KeyInfo></Signature></c:Certificate>";
+	}
+
+	static void Sign(XmlDocument chain)
+	{
+		foreach (XmlNode certificate in chain.DocumentElement.ChildNodes)
+		{
+			byte[] hash = new SHA1CryptoServiceProvider().ComputeHash(Encoding.UTF8.GetBytes(certificate["c:Data"].OuterXml));
+			certificate["Signature"]["SignedInfo"]["Reference"]["DigestValue"].InnerText = Convert.ToBase64String(hash);
 		}
 	}
 
