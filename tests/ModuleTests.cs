@@ -61,7 +61,6 @@ public unsafe class ModuleTests
 	public void ValidChainPasses()
 	{
 		XmlDocument chain = Chain();
-		Sign(chain);
 		Assert.Equal(new[] { true, true }, Program.Validate(chain.DocumentElement.ChildNodes));
 	}
 
@@ -78,7 +77,6 @@ public unsafe class ModuleTests
 	public void BrokenRuleFailsChain(string rule)
 	{
 		XmlDocument chain = Chain();
-		Sign(chain);
 		XmlNode first = chain.DocumentElement.FirstChild, second = chain.DocumentElement.LastChild;
 		XmlNode firstKey = first["c:Data"]["c:PublicKey"]["KeyValue"]["RSAKeyValue"];
 		XmlNode transforms = first["Signature"]["SignedInfo"]["Reference"]["Transforms"];
@@ -108,6 +106,7 @@ public unsafe class ModuleTests
 			+ Certificate(Keys[0], Keys[1], "<c:Features/><c:KeyUsage><c:EncryptKey/></c:KeyUsage><c:SecurityLevel>1</c:SecurityLevel>")
 			+ Certificate(Keys[1], Keys[2], "<c:KeyUsage><c:SignCertificate/></c:KeyUsage><c:SecurityLevel>1</c:SecurityLevel>")
 			+ "</c:Chain>");
+		Sign(chain);
 		return chain;
 	}
 
