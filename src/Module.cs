@@ -499,6 +499,15 @@ class Module
 				{
 					return false;
 				}
+				RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
+				rsa.FromXmlString(((XmlNode)((XmlNode)signatureNode["KeyInfo"])["KeyValue"])["RSAKeyValue"].OuterXml);
+				result = rsa.VerifyData(System.Text.Encoding.UTF8.GetBytes(((XmlNode)signatureNode["SignedInfo"]).OuterXml),
+				                        new SHA1CryptoServiceProvider(),
+				                        Convert.FromBase64String(((XmlNode)signatureNode["SignatureValue"]).InnerText));
+				if (!result)
+				{
+					return false;
+				}
 			}
 			catch (System.Exception ex)
 			{

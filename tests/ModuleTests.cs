@@ -8,7 +8,7 @@ using Xunit;
 
 public unsafe class ModuleTests
 {
-	static readonly string[] Keys = Array.ConvertAll(new int[3], i => new RSACryptoServiceProvider(1024).ToXmlString(false));
+	static readonly RSACryptoServiceProvider[] Keys = Array.ConvertAll(new int[3], i => new RSACryptoServiceProvider(1024));
 
 	[Fact]
 	public void Base64DecodeFillsBufferAndReportsNeededLength()
@@ -66,6 +66,7 @@ public unsafe class ModuleTests
 
 	[Theory]
 	[InlineData("c:Data changed after signing")]
+	[InlineData("c:Data changed, digest recomputed")]
 	[InlineData("exponent not 65537")]
 	[InlineData("modulus under 128 bytes")]
 	[InlineData("repeated child in c:Data")]
@@ -83,6 +84,7 @@ public unsafe class ModuleTests
 		switch (rule)
 		{
 			case "c:Data changed after signing": first["c:Data"]["c:SecurityLevel"].InnerText = "0"; break;
+			case "c:Data changed, digest recomputed": first["c:Data"]["c:SecurityLevel"].InnerText = "0"; break;
 			case "exponent not 65537": firstKey["Exponent"].InnerText = "Aw=="; break;
 			case "modulus under 128 bytes": firstKey["Modulus"].InnerText = Convert.ToBase64String(new byte[127]); break;
 			case "repeated child in c:Data": first["c:Data"].AppendChild(first["c:Data"]["c:Features"].CloneNode(true)); break;
@@ -94,7 +96,7 @@ public unsafe class ModuleTests
 		}
 		if (rule != "c:Data changed after signing")
 		{
-			Sign(chain);
+			Sign(chain, rule != "c:Data changed, digest recomputed");
 		}
 		Assert.Contains(false, Program.Validate(chain.DocumentElement.ChildNodes));
 	}
@@ -106,23 +108,29 @@ public unsafe class ModuleTests
 			+ Certificate(Keys[0], Keys[1], "<c:Features/><c:KeyUsage><c:EncryptKey/></c:KeyUsage><c:SecurityLevel>1</c:SecurityLevel>")
 			+ Certificate(Keys[1], Keys[2], "<c:KeyUsage><c:SignCertificate/></c:KeyUsage><c:SecurityLevel>1</c:SecurityLevel>")
 			+ "</c:Chain>");
-		Sign(chain);
+		Sign(chain, true);
 		return chain;
 	}
 
-	static string Certificate(string publicKey, string signerKey, string data)
+	static string Certificate(RSA publicKey, RSA signerKey, string data)
 	{
-		return "<c:Certificate c:Version='2.0'><c:Data><c:PublicKey><KeyValue>" + publicKey + "</KeyValue></c:PublicKey>" + data
+		return "<c:Certificate c:Version='2.0'><c:Data><c:PublicKey><KeyValue>" + publicKey.ToXmlString(false) + "</KeyValue></c:PublicKey>" + data
 			+ "</c:Data><Signature><SignedInfo><CanonicalizationMethod/><SignatureMethod/><Reference><Transforms><Transform/><Transform/></Transforms>"
-			+ "<DigestValue/></Reference></SignedInfo><KeyInfo><KeyValue>" + signerKey + "</KeyValue></KeyInfo></Signature></c:Certificate>";
+			+ "<DigestValue/></Reference></SignedInfo><SignatureValue/><KeyInfo><KeyValue>" + signerKey.ToXmlString(false) + "</KeyValue></KeyInfo></Signature></c:Certificate>";
 	}
 
-	static void Sign(XmlDocument chain)
+	static void Sign(XmlDocument chain, bool withSignerKeys)
 	{
+		int signer = 1;
 		foreach (XmlNode certificate in chain.DocumentElement.ChildNodes)
 		{
 			byte[] hash = new SHA1CryptoServiceProvider().ComputeHash(Encoding.UTF8.GetBytes(certificate["c:Data"].OuterXml));
 			certificate["Signature"]["SignedInfo"]["Reference"]["DigestValue"].InnerText = Convert.ToBase64String(hash);
+			if (withSignerKeys)
+			{
+				byte[] signedInfo = Encoding.UTF8.GetBytes(certificate["Signature"]["SignedInfo"].OuterXml);
+				certificate["Signature"]["SignatureValue"].InnerText = Convert.ToBase64String(Keys[signer++].SignData(signedInfo, new SHA1CryptoServiceProvider()));
+			}
 		}
 	}
 
