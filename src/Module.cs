@@ -242,7 +242,7 @@ class Module
 		}
 		
 		*(int*)(@this) = (int)(certificate);
-		*(sbyte*)ret = (sbyte)1;
+		*(sbyte*)ret = (sbyte)((certificate != null && *ret) ? 1 : 0);
 		return @this;
 	}
 
