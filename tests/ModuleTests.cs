@@ -83,7 +83,7 @@ public unsafe class ModuleTests
 		XmlNode transforms = first["Signature"]["SignedInfo"]["Reference"]["Transforms"];
 		switch (rule)
 		{
-			case "c:Data changed after signing": first["c:Data"]["c:SecurityLevel"].InnerText = "0"; break;
+			case "c:Data changed after signing":
 			case "c:Data changed, digest recomputed": first["c:Data"]["c:SecurityLevel"].InnerText = "0"; break;
 			case "exponent not 65537": firstKey["Exponent"].InnerText = "Aw=="; break;
 			case "modulus under 128 bytes": firstKey["Modulus"].InnerText = Convert.ToBase64String(new byte[127]); break;
