@@ -794,12 +794,12 @@ class Module
 
 	public static unsafe void SignedInfoDestruct ( SignedInfo* @this )
 	{
-		Reference* val = (Reference*)*(int*)(@this);
+		Reference* reference = (Reference*)*(int*)(@this);
 
-		if ( val == null ) return ;
+		if ( reference == null ) return ;
 
-		Module.ReferenceDestruct(val);
-		Module.delete((void*)val);
+		Module.ReferenceDestruct(reference);
+		Module.delete((void*)reference);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -813,7 +813,7 @@ class Module
 		{
 			return false;
 		}
-		byte releaseValue;
+		byte valid;
 		
 		try
 		{
@@ -844,16 +844,16 @@ class Module
 			{
 				return false;
 			}
-			releaseValue = (byte)(Module.ReferenceValidate ( (Reference*)*(int*)(@this),
+			valid = (byte)(Module.ReferenceValidate ( (Reference*)*(int*)(@this),
 			                                     signedInfoNode["Reference"],
 			                                     dataElement )  ? 1 : 0);
 		}
 		catch (System.Exception ex)
 		{
 			System.Diagnostics.Debug.WriteLine(ex.Message );
-			releaseValue = 0;
+			valid = 0;
 		}
-		return releaseValue != 0;
+		return valid != 0;
 	}
 
   [System.Runtime.CompilerServices.SpecialName]
@@ -891,18 +891,17 @@ class Module
 	}
 
     [System.Runtime.CompilerServices.SpecialName]
-    public static unsafe Features* FeaturesConstruct(Features* P_1)
+    public static unsafe Features* FeaturesConstruct(Features* @this)
     {
-        Features* ptr_without_Payload = P_1;
-        return ptr_without_Payload;
+        return @this;
     }
 
-    public static unsafe void FeaturesDestruct(Features* P_1)
+    public static unsafe void FeaturesDestruct(Features* @this)
     {
     }
 
 	[return: MarshalAs(UnmanagedType.U1)]
-    public static unsafe bool FeaturesValidate(Features* P_1, XmlNode featuresNode)
+    public static unsafe bool FeaturesValidate(Features* @this, XmlNode featuresNode)
 	{
 		return featuresNode != null ;
 	}
@@ -913,7 +912,7 @@ class Module
 		return @this ;
 	}
 
-	public static unsafe void PublicKeyDestruct(PublicKey* this1)
+	public static unsafe void PublicKeyDestruct(PublicKey* @this)
 	{
 	}
 	
@@ -975,12 +974,12 @@ class Module
 	}
 
   [System.Runtime.CompilerServices.SpecialName]
-	public static unsafe Reference* ReferenceConstruct (Reference * p_1 )
+	public static unsafe Reference* ReferenceConstruct (Reference * @this )
 	{
-		return p_1 ;
+		return @this ;
 	}
 
-	public static unsafe void ReferenceDestruct ( Reference* p_1 )
+	public static unsafe void ReferenceDestruct ( Reference* @this )
 	{
 	}
 
@@ -990,7 +989,7 @@ class Module
 	{
 		if ( null != referenceNode && null != dataElement )
 		{
-			byte Release_v0450;
+			byte valid;
 		
 			try
 			{
@@ -998,29 +997,29 @@ class Module
 				transformNode = (XmlNode)referenceNode["Transforms"];
 				if ( null == transformNode ) 
 				{
-					Release_v0450 = (byte)0;
-					goto Release2;
+					valid = (byte)0;
+					goto Done;
 				}
-				int i0457v;
-				int c0457 = 0;
-				for (i0457v = 0; i0457v < ((XmlNode)transformNode).ChildNodes.Count; i0457v++)
+				int i;
+				int transformCount = 0;
+				for (i = 0; i < ((XmlNode)transformNode).ChildNodes.Count; i++)
 				{
-					if (0 == ((XmlNode)transformNode).ChildNodes[i0457v].Name.CompareTo("Transform"))
+					if (0 == ((XmlNode)transformNode).ChildNodes[i].Name.CompareTo("Transform"))
 					{
-						c0457 = c0457 + 1;
+						transformCount = transformCount + 1;
 					}
 				}
-				if (2 != c0457)
+				if (2 != transformCount)
 				{
-					Release_v0450 = (byte)0;
-					goto Release2;
+					valid = (byte)0;
+					goto Done;
 				}
 				XmlNode digVal;
 				digVal = (XmlNode)referenceNode["DigestValue"];
 				if (null == (XmlNode)digVal)
 				{
-					Release_v0450 = (byte)0;
-					goto Release2;
+					valid = (byte)0;
+					goto Done;
 				}
 				string digValText;
 				SHA1 sha1;
@@ -1032,20 +1031,20 @@ class Module
 				                                  System.Text.Encoding.UTF8.GetBytes(dataElement));
 				if ( 0 != digValText.CompareTo(Convert.ToBase64String(hashValue)) )
 				{
-					Release_v0450 = (byte)0;
-					goto Release2;
+					valid = (byte)0;
+					goto Done;
 				}
 			}
 			catch (System.Exception ex)
 			{
 				System.Diagnostics.Debug.WriteLine(ex.Message);
-				Release_v0450 = (byte)0;
-				goto Release2;
+				valid = (byte)0;
+				goto Done;
 			}
-      Release_v0450 = (byte)1;
+      valid = (byte)1;
       
-			Release2:
-			return Release_v0450 != 0 ;
+			Done:
+			return valid != 0 ;
 		}
 		return false ;
 	}
