@@ -367,7 +367,7 @@ class Module
 					return false;
 				}
 				result = Module.SignatureValidate ( (Signature*)*(int*)((byte*)@this + 4), certificateNode["Signature"],
-				                                    certificateElemCount, ((XmlNode)certificateNode["c:Data"]).OuterXml );
+				                                    certificateElemCount, certificateNode["c:Data"].OuterXml );
 				if ( !result )
 				{
 					return false;
@@ -500,10 +500,10 @@ class Module
 					return false;
 				}
 				RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
-				rsa.FromXmlString(((XmlNode)((XmlNode)signatureNode["KeyInfo"])["KeyValue"])["RSAKeyValue"].OuterXml);
-				result = rsa.VerifyData(System.Text.Encoding.UTF8.GetBytes(((XmlNode)signatureNode["SignedInfo"]).OuterXml),
+				rsa.FromXmlString(signatureNode["KeyInfo"]["KeyValue"]["RSAKeyValue"].OuterXml);
+				result = rsa.VerifyData(System.Text.Encoding.UTF8.GetBytes(signatureNode["SignedInfo"].OuterXml),
 				                        new SHA1CryptoServiceProvider(),
-				                        Convert.FromBase64String(((XmlNode)signatureNode["SignatureValue"]).InnerText));
+				                        Convert.FromBase64String(signatureNode["SignatureValue"].InnerText));
 				if (!result)
 				{
 					return false;
@@ -753,7 +753,7 @@ class Module
 		string keyValue;
 		try
 		{
-			keyValue = string.Copy(((XmlNode)((XmlNode)keyInfoNode["KeyValue"])["RSAKeyValue"]).InnerText);
+			keyValue = string.Copy(keyInfoNode["KeyValue"]["RSAKeyValue"].InnerText);
 		}
 		catch (System.Exception ex )
 		{
@@ -925,11 +925,11 @@ class Module
 		}
 		try
 		{
-			XmlNode rsaKeyValue = ((XmlNode)publickeyNode["KeyValue"])["RSAKeyValue"];
+			XmlNode rsaKeyValue = publickeyNode["KeyValue"]["RSAKeyValue"];
 			XmlNode modulusNode = rsaKeyValue["Modulus"];
 			XmlElement exponentNode = rsaKeyValue["Exponent"];
 			string modulusText = modulusNode.InnerText;
-			string exponentText = ((XmlNode)exponentNode).InnerText;
+			string exponentText = exponentNode.InnerText;
 			if ( Convert.FromBase64String(modulusText).Length < 128 )
 			{
 				return false;
@@ -964,7 +964,7 @@ class Module
 		try
 		{
 			keyValue =  string.Copy(
-					           ((XmlNode)((XmlNode)publickeyNode["KeyValue"])[ "RSAKeyValue" ]).InnerText);
+					           publickeyNode["KeyValue"][ "RSAKeyValue" ].InnerText);
 		} catch (System.Exception ex )
 		{
 			System.Diagnostics.Debug.WriteLine(ex.Message ) ;
@@ -994,7 +994,7 @@ class Module
 			try
 			{
 				XmlNode transformNode;
-				transformNode = (XmlNode)referenceNode["Transforms"];
+				transformNode = referenceNode["Transforms"];
 				if ( null == transformNode ) 
 				{
 					valid = (byte)0;
@@ -1002,9 +1002,9 @@ class Module
 				}
 				int i;
 				int transformCount = 0;
-				for (i = 0; i < ((XmlNode)transformNode).ChildNodes.Count; i++)
+				for (i = 0; i < transformNode.ChildNodes.Count; i++)
 				{
-					if (0 == ((XmlNode)transformNode).ChildNodes[i].Name.CompareTo("Transform"))
+					if (0 == transformNode.ChildNodes[i].Name.CompareTo("Transform"))
 					{
 						transformCount = transformCount + 1;
 					}
@@ -1015,19 +1015,17 @@ class Module
 					goto Done;
 				}
 				XmlNode digVal;
-				digVal = (XmlNode)referenceNode["DigestValue"];
-				if (null == (XmlNode)digVal)
+				digVal = referenceNode["DigestValue"];
+				if (null == digVal)
 				{
 					valid = (byte)0;
 					goto Done;
 				}
 				string digValText;
-				SHA1 sha1;
 				Byte[] hashValue;
 
-				digValText = ((XmlNode)digVal).InnerText ;
-				hashValue = ((HashAlgorithm)(sha1 =
-				                               new SHA1CryptoServiceProvider())).ComputeHash(
+				digValText = digVal.InnerText ;
+				hashValue = new SHA1CryptoServiceProvider().ComputeHash(
 				                                  System.Text.Encoding.UTF8.GetBytes(dataElement));
 				if ( 0 != digValText.CompareTo(Convert.ToBase64String(hashValue)) )
 				{
