@@ -204,7 +204,7 @@ class Module
 			elementEnd = Module.strstr(inXml, tagEnd);
 			if (elementStart != null && elementEnd != null)
 			{
-				elementStart = elementStart + (int)Module.strlen(tagStart);
+				elementStart = elementStart + Module.strlen(tagStart);
 				*(int*)(elementPosition) = (int)(elementStart);
 				*(int*)(elementSize) = (int)(elementEnd - elementStart);
 				return 0;
@@ -237,7 +237,7 @@ class Module
 		{
 			if (!constructed)
 			{
-				Module.delete((void*)allocated);
+				Module.delete(allocated);
 			}
 		}
 		
@@ -252,7 +252,7 @@ class Module
 		if (certificate != null)
 		{
 				Module.CertificateDestruct ( certificate );
-				Module.delete((void*)certificate);
+				Module.delete(certificate);
 		}
 		*(int*)(@this) = 0;
 	}
@@ -279,7 +279,7 @@ class Module
 		{
 			if (!dataConstructed)
 			{
-				Module.delete((void*)allocatedData);
+				Module.delete(allocatedData);
 			}
 		}
 		*(int*)(@this) = (int)(data);
@@ -301,22 +301,22 @@ class Module
 			{
 				if (!signatureConstructed)
 				{
-					Module.delete((void*)allocatedSignature);
+					Module.delete(allocatedSignature);
 				}
 			}
 			*(int*)((byte*)@this + 4) = (int)(signature);
 			if (signature != null && *ret)
 			{
-				*(sbyte*)ret = (sbyte)(1);
+				*(sbyte*)ret = 1;
 			}
 			else
 			{
-				*(sbyte*)ret = (sbyte)(0);
+				*(sbyte*)ret = 0;
 			}
 		}
 		else
 		{
-			*(sbyte*)ret = (sbyte)(0);
+			*(sbyte*)ret = 0;
 		}
 		return @this;
 	}
@@ -327,13 +327,13 @@ class Module
 		if (data != null)
 		{
 				Module.DataDestruct(data);
-				Module.delete((void*)data);
+				Module.delete(data);
 		}
 		Signature * signature = (Signature*)*(int*)((byte*)@this + 4);
 		if (signature != null)
 		{
 				Module.SignatureDestruct(signature);
-				Module.delete((void*)signature);
+				Module.delete(signature);
 		}
 		
 		IntPtr keyValue = new System.IntPtr(*(int*)((byte*)@this + 8));
@@ -423,7 +423,7 @@ class Module
 		{
 			if (!signedInfoConstructed)
 			{
-				Module.delete((void*)allocatedSignedInfo);
+				Module.delete(allocatedSignedInfo);
 			}
 		}
 		
@@ -446,7 +446,7 @@ class Module
 			{
 				if (!keyInfoConstructed)
 				{
-					Module.delete((void*)allocatedKeyInfo);
+					Module.delete(allocatedKeyInfo);
 				}
 			}
 			
@@ -455,7 +455,7 @@ class Module
 		}
 		else
 		{
-			*(sbyte*)ret = (sbyte)0;
+			*(sbyte*)ret = 0;
 		}
 		return @this;
 	}
@@ -467,13 +467,13 @@ class Module
 		if (signedInfo != null)
 		{
 				Module.SignedInfoDestruct(signedInfo);
-				Module.delete((void*)signedInfo);
+				Module.delete(signedInfo);
 		}
 		keyInfo = (KeyInfo*)*(int*)((byte*)@this + 4);
 		if (keyInfo != null)
 		{
 				Module.KeyInfoDestruct(keyInfo);
-				Module.delete((void*)keyInfo);
+				Module.delete(keyInfo);
 		}
 	}
 		
@@ -567,7 +567,7 @@ class Module
 		{
 			if (!publicKeyConstructed)
 			{
-				Module.delete((void*)allocatedPublicKey);
+				Module.delete(allocatedPublicKey);
 			}
 		}
 		*(int*)(@this) = (int)publicKey;
@@ -592,7 +592,7 @@ class Module
 		{
 			if (!featuresConstructed)
 			{
-				Module.delete((void*)allocatedFeatures);
+				Module.delete(allocatedFeatures);
 			}
 		}
 		*(int*)((byte*)@this + 4) = (int)features;
@@ -617,7 +617,7 @@ class Module
 		{
 			if (!keyUsageConstructed)
 			{
-				Module.delete((void*)allocatedKeyUsage);
+				Module.delete(allocatedKeyUsage);
 			}
 		}
 		*(int*)((byte*)@this + 8) = (int)keyUsage;
@@ -631,19 +631,19 @@ class Module
 		if (publicKey != null)
 		{
 				Module.PublicKeyDestruct ( publicKey );
-				Module.delete((void*)publicKey);
+				Module.delete(publicKey);
 		}
 		Features * features = (Features*)*(int*)((byte*)@this + 4);
 		if (features != null)
 		{
 				Module.FeaturesDestruct ( features );
-				Module.delete((void*)features);
+				Module.delete(features);
 		}
 		KeyUsage * keyUsage = (KeyUsage*)*(int*)((byte*)@this + 8);
 		if (keyUsage != null)
 		{
 				Module.KeyUsageDestruct ( keyUsage );
-				Module.delete((void*)keyUsage);
+				Module.delete(keyUsage);
 		}
 	}
 
@@ -783,7 +783,7 @@ class Module
 		{
 			if (!constructed)
 			{
-				Module.delete((void*)allocatedReference);
+				Module.delete(allocatedReference);
 			}
 		}
 		
@@ -799,7 +799,7 @@ class Module
 		if ( reference == null ) return ;
 
 		Module.ReferenceDestruct(reference);
-		Module.delete((void*)reference);
+		Module.delete(reference);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -997,7 +997,7 @@ class Module
 				transformNode = referenceNode["Transforms"];
 				if ( null == transformNode ) 
 				{
-					valid = (byte)0;
+					valid = 0;
 					goto Done;
 				}
 				int i;
@@ -1011,14 +1011,14 @@ class Module
 				}
 				if (2 != transformCount)
 				{
-					valid = (byte)0;
+					valid = 0;
 					goto Done;
 				}
 				XmlNode digVal;
 				digVal = referenceNode["DigestValue"];
 				if (null == digVal)
 				{
-					valid = (byte)0;
+					valid = 0;
 					goto Done;
 				}
 				string digValText;
@@ -1029,17 +1029,17 @@ class Module
 				                                  System.Text.Encoding.UTF8.GetBytes(dataElement));
 				if ( 0 != digValText.CompareTo(Convert.ToBase64String(hashValue)) )
 				{
-					valid = (byte)0;
+					valid = 0;
 					goto Done;
 				}
 			}
 			catch (System.Exception ex)
 			{
 				System.Diagnostics.Debug.WriteLine(ex.Message);
-				valid = (byte)0;
+				valid = 0;
 				goto Done;
 			}
-      valid = (byte)1;
+      valid = 1;
       
 			Done:
 			return valid != 0 ;
